@@ -19,6 +19,31 @@ namespace LanlaZa.cpu
         }
 
         /// <summary>
+        /// Reads the native statistics of a run. Both lists are filled, never null.
+        /// </summary>
+        public unsafe SurfaceReconstructionCpuStatistics(LanlaZa.Shared.Statistics.SurfaceReconstructionCpuStatistics* statistics)
+        {
+            ContainerVersion = statistics->ContainerVersion;
+            ModuleVersion = new string(statistics->ModuleVersion);
+
+            OctreeConstructionStatisticsList = new List<LanlaZa.Shared.Managed.Statistics.OctreeConstructionStatistics>();
+            for (var i = 0; i < statistics->OctreeConstructionStatisticsList.Size(); i++)
+            {
+                var octree = statistics->OctreeConstructionStatisticsList.start + i;
+                var baseStatistics = new LanlaZa.Shared.Managed.Statistics.BaseStatistics((LanlaZa.Shared.Statistics.BaseStatistics*)octree);
+                var octreeStatistics = new LanlaZa.Shared.Managed.Statistics.OctreeConstructionStatistics(baseStatistics);
+                octreeStatistics.OctreeNodesPerDepth = new List<UInt64>();
+                for (var depth = 0; depth < octree->OctreeNodesPerDepth.Size(); depth++)
+                    octreeStatistics.OctreeNodesPerDepth.Add(octree->OctreeNodesPerDepth.start[depth]);
+                OctreeConstructionStatisticsList.Add(octreeStatistics);
+            }
+
+            LinearSystemSolutionStatisticsList = new List<LanlaZa.Shared.Managed.Statistics.LinearSystemSolutionStatistics>();
+            for (var i = 0; i < statistics->LinearSystemSolutionStatisticsList.Size(); i++)
+                LinearSystemSolutionStatisticsList.Add(new LanlaZa.Shared.Managed.Statistics.LinearSystemSolutionStatistics(statistics->LinearSystemSolutionStatisticsList.start + i));
+        }
+
+        /// <summary>
         /// Deep copy: each entry is copied through its own Copy, so changing the clone leaves this
         /// instance unchanged. Both lists must be non-null, or foreach throws.
         /// </summary>

@@ -36,6 +36,24 @@ namespace LanlaZa.Shared.Managed.Statistics
         }
 
         /// <summary>
+        /// Reads the native statistics: the probe descriptors become managed strings.
+        /// ContainerVersion keeps its initializer value and OctreeNodesPerDepth stays null.
+        /// </summary>
+        public unsafe BaseStatistics(LanlaZa.Shared.Statistics.BaseStatistics* statistics)
+        {
+            this.TotalMemorySize = statistics->TotalMemorySize;
+            this.CudaBased = statistics->CudaBased;
+            this.Succeeded = statistics->Succeeded;
+            this.PeakMemoryUsage = statistics->PeakMemoryUsage;
+            this.MemoryProbes = new List<MemoryProbe>();
+            for (var i = 0; i < statistics->MemoryProbes.Size(); i++)
+            {
+                var probe = statistics->MemoryProbes.start[i];
+                this.MemoryProbes.Add(new MemoryProbe { Descriptor = new string(probe.Descriptor), MemoryUsed = probe.MemoryUsed });
+            }
+        }
+
+        /// <summary>
         /// This returns a plain BaseStatistics even for a subclass that does not override it. Such
         /// subclasses must wrap the result or override Clone.
         /// </summary>
@@ -107,9 +125,17 @@ namespace LanlaZa.Shared.Managed.Statistics
 
     public class ConstraintsComputationStatistics : BaseStatistics
     {
+        public ConstraintsComputationStatistics()
+        {
+        }
+
+        public ConstraintsComputationStatistics(BaseStatistics statistics) : base(statistics)
+        {
+        }
+
         public ConstraintsComputationStatistics Copy()
         {
-            return (ConstraintsComputationStatistics)this.Clone();
+            return new ConstraintsComputationStatistics((BaseStatistics)this.Clone());
         }
     }
 
