@@ -24,10 +24,11 @@ namespace LanlaZa.Shared.Managed.Statistics
 
         /// <summary>
         /// The probe list is new, but its MemoryProbe objects are shared with the source.
-        /// ContainerVersion keeps its initializer value and OctreeNodesPerDepth stays null.
+        /// OctreeNodesPerDepth stays null.
         /// </summary>
         public BaseStatistics(BaseStatistics statistics)
         {
+            this.ContainerVersion = statistics.ContainerVersion;
             this.TotalMemorySize = statistics.TotalMemorySize;
             this.CudaBased = statistics.CudaBased;
             this.Succeeded = statistics.Succeeded;
