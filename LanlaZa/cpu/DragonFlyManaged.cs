@@ -41,11 +41,10 @@ namespace LanlaZa.cpu
         {
             // The native object is destroyed before its storage is released. Clearing m_inst makes
             // any later Dispose call do nothing.
-            var ptr = m_inst;
-            if (ptr != null)
+            if (m_inst != null)
             {
-                std.DragonFlyDestroy(ptr);
-                std.Delete(ptr, 312);
+                std.DragonFlyDestroy(m_inst);
+                std.Delete(m_inst, 312);
             }
             m_inst = null;
         }
@@ -54,26 +53,22 @@ namespace LanlaZa.cpu
         {
             // The caller writes count entries at the returned address. The memory belongs to the
             // native instance, not to a managed array.
-            var array = std.DragonFlyAllocPoints(m_inst, count);
-            return new IntPtr(array->start);
+            return new IntPtr(std.DragonFlyAllocPoints(m_inst, count)->start);
         }
 
         public unsafe IntPtr AllocateNormals(int count)
         {
-            var array = std.DragonFlyAllocNormals(m_inst, count);
-            return new IntPtr(array->start);
+            return new IntPtr(std.DragonFlyAllocNormals(m_inst, count)->start);
         }
 
         public unsafe IntPtr AllocatePointsHiRes(int count)
         {
-            var array = std.DragonFlyAllocPointsHiRes(m_inst, count);
-            return new IntPtr(array->start);
+            return new IntPtr(std.DragonFlyAllocPointsHiRes(m_inst, count)->start);
         }
 
         public unsafe IntPtr AllocateNormalsHiRes(int count)
         {
-            var array = std.DragonFlyAllocNormalsHiRes(m_inst, count);
-            return new IntPtr(array->start);
+            return new IntPtr(std.DragonFlyAllocNormalsHiRes(m_inst, count)->start);
         }
 
         public unsafe ErrorCodeManaged Triangulate()
@@ -103,15 +98,13 @@ namespace LanlaZa.cpu
 
         public unsafe string GetLastError()
         {
-            var message = std.DragonFlyErrorMessage(m_inst);
             // Copies the native characters into a managed string.
-            return new string(message);
+            return new string(std.DragonFlyErrorMessage(m_inst));
         }
 
         public unsafe SurfaceReconstructionCpuStatistics GetStatisticsData()
         {
-            var statiscs = std.DragonFlyStatistics(m_inst);
-            return new SurfaceReconstructionCpuStatistics(statiscs);
+            return new SurfaceReconstructionCpuStatistics(std.DragonFlyStatistics(m_inst));
         }
 
         /// <summary>

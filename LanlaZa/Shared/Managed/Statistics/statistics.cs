@@ -146,8 +146,7 @@ namespace LanlaZa.Shared.Managed.Statistics
         {
             // Clone here is BaseStatistics.Clone, which returns a plain BaseStatistics. The copy
             // constructor turns it back into a LinearSystemSolutionStatistics.
-            var baseStatistics = (BaseStatistics)this.Clone();
-            return new LinearSystemSolutionStatistics(baseStatistics);
+            return new LinearSystemSolutionStatistics((BaseStatistics)this.Clone());
         }
 
         public LinearSystemSolutionStatistics(BaseStatistics statistics) : base(statistics)
