@@ -59,8 +59,8 @@ namespace LanlaZa.cpu
             foreach (var stat in OctreeConstructionStatisticsList)
                 statistics.OctreeConstructionStatisticsList.Add(stat.Copy());
 
-            foreach (var constraint in LinearSystemSolutionStatisticsList)
-                statistics.LinearSystemSolutionStatisticsList.Add(constraint.Copy());
+            foreach (var linearSystem in LinearSystemSolutionStatisticsList)
+                statistics.LinearSystemSolutionStatisticsList.Add(linearSystem.Copy());
 
             return statistics;
         }
